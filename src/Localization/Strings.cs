@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CommunityPack.Installer.Core;
 
 namespace CommunityPack.Installer.Localization;
 

@@ -28,7 +28,7 @@ public sealed class ServerApiClient : IDisposable
 
     public ServerApiClient(
         PackInfo pack,
-        TimeSpan? timeout = null
+        TimeSpan? timeoutOverride = null
     )
     {
         // Version fallback order: InstallerVersion, then MinInstallerVersion, then the three-part
@@ -46,7 +46,7 @@ public sealed class ServerApiClient : IDisposable
             ? "x86"
             : "x64";
 
-        _http = CreateHttpClient(pack, _installerVersion, _installerArchitecture, timeout ?? DefaultApiTimeout);
+        _http = CreateHttpClient(pack, _installerVersion, _installerArchitecture, timeoutOverride ?? DefaultApiTimeout);
         // Downloads have no HttpClient timeout, so a long transfer is not cut off at the API
         // timeout. Only ct stops them.
         _downloadHttp = CreateHttpClient(pack, _installerVersion, _installerArchitecture, Timeout.InfiniteTimeSpan);

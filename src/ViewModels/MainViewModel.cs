@@ -902,11 +902,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 if (!IsUsingSimulatedDevice)
                 {
-                    // Recovery is probed after every module, including failed ones. None means
+                    // Recovery is probed after every module, including failed ones. Healthy means
                     // nothing needed doing, Recovered is counted, and any other outcome stops the
                     // trip.
                     var outcome = (await _recovery.TryRecoverAsync(execDlg.LogProgress, execDlg.CancellationToken)).Outcome;
-                    if (outcome != DeviceRecoveryService.RecoveryOutcome.None)
+                    if (outcome != DeviceRecoveryService.RecoveryOutcome.Healthy)
                     {
                         if (outcome == DeviceRecoveryService.RecoveryOutcome.Recovered)
                         {
@@ -950,12 +950,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             if (!IsUsingSimulatedDevice && !stopped)
             {
-                // Runs at most 3 recovery passes and stops early once a pass reports None. An
+                // Runs at most 3 recovery passes and stops early once a pass reports Healthy. An
                 // outcome other than Recovered stops the trip, and that also skips the sweep.
                 for (var pass = 1; pass <= 3; pass++)
                 {
                     var outcome = (await _recovery.TryRecoverAsync(execDlg.LogProgress, execDlg.CancellationToken)).Outcome;
-                    if (outcome == DeviceRecoveryService.RecoveryOutcome.None)
+                    if (outcome == DeviceRecoveryService.RecoveryOutcome.Healthy)
                     {
                         break;
                     }

@@ -1,0 +1,8 @@
+namespace CommunityPack.Installer.Models;
+
+public enum BackupStatusKind
+{
+    None,
+    Partial,
+    Complete
+}

@@ -1,0 +1,9 @@
+namespace CommunityPack.Installer.Models;
+
+public enum LogLevel
+{
+    Info,
+    Ok,
+    Warn,
+    Error
+}

@@ -1,0 +1,7 @@
+namespace CommunityPack.Installer.Models;
+
+public enum ModuleDetailMediaKind
+{
+    Image,
+    Video
+}

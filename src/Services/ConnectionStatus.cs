@@ -1,0 +1,9 @@
+namespace CommunityPack.Installer.Services;
+
+public enum ConnectionStatus
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Unauthorized
+}
