@@ -2659,7 +2659,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             await FetchAndApplyCatalogAsync(GetServerLicenseIdentifier());
 
-            var manifestVersions = Modules.ToDictionary(m => m.Model.Id, m => m.Model.Version);
+            var manifestVersions = _moduleVersions.GetAllInstalledVersions();
             var check = await _updates.CheckAsync(PackInfo, GetServerLicenseIdentifier(), manifestVersions);
             await ApplyUpdateInfoAsync(check, showUpdateDialog);
         }
