@@ -78,7 +78,8 @@ app.MapPost("/api/v1/license/check", (LicenseRequest? req) =>
     return Results.Json(new
     {
         allowed = false,
-        reason = who is null ? "no_identity" : "license_not_found",
+        // The installer shows the reason as the status line of a FREE edition, so it is text.
+        reason = who is null ? "Нет ID устройства или VIN" : "Лицензия PRO не найдена",
         message = who is null
             ? "Не указан ID устройства или VIN: лицензию PRO проверить нельзя."
             : $"Лицензия PRO для {who} не найдена.",

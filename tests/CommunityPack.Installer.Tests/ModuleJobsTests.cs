@@ -33,7 +33,7 @@ public sealed class ModuleJobsTests(PackServer server) : TestEnv
         Assert.False(pro);
         Assert.Contains(Unit, message);
         var cache = license.LoadInstallCache()!;
-        Assert.Equal((false, "license_not_found"), (cache.Pro, cache.Reason));
+        Assert.Equal((false, "Лицензия PRO не найдена"), (cache.Pro, cache.Reason));
         Assert.True(license.RequiresProPurchase(_pack, Unit));
 
         var tiles = await TilesAsync();
