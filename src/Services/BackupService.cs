@@ -201,7 +201,8 @@ public sealed class BackupService
     private async Task PullPackageAsync(BackupEntry entry, string localFull, CancellationToken ct)
     {
         var (pathCode, pathOut) = await _adb.ShellAsync($"pm path {ShellQuote(entry.Source)}", ct);
-        if (pathCode != 0 || LooksLikePackageManagerDown(pathOut))
+        // pm path exits 1 with no output for a package the unit lacks: that is "not found" below.
+        if ((pathCode != 0 && !string.IsNullOrWhiteSpace(pathOut)) || LooksLikePackageManagerDown(pathOut))
             throw new InvalidOperationException(
                 $"PackageManager на ГУ не отвечает (pm path {entry.Source}): {pathOut.Trim()}");
 
