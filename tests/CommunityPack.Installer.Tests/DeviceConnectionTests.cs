@@ -7,7 +7,7 @@ namespace CommunityPack.Installer.Tests;
 public sealed class DeviceConnectionTests : UnitEnv
 {
     [Fact]
-    public async Task Connect_reads_the_unit_over_usb_and_ip_and_monitoring_sees_it_go()
+    public async Task Connect_ReadsTheUnitOverUsbAndIp_AndMonitoringSeesItGo()
     {
         var usb = await ConnectAsync();
         var info = usb.DeviceInfo!;
@@ -34,7 +34,7 @@ public sealed class DeviceConnectionTests : UnitEnv
     }
 
     [Fact]
-    public async Task Module_manifest_goes_to_the_unit_and_comes_back_on_connect()
+    public async Task ModuleManifest_GoesToTheUnitAndComesBackOnConnect()
     {
         await ConnectAsync();
         var versions = new ModuleVersionService();

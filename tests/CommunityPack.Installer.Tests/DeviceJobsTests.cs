@@ -9,7 +9,7 @@ public sealed class DeviceJobsTests : UnitEnv
     private static string Text(Sink<GcpcmdLog> log) => string.Join("\n", log.Items.Select(l => l.Message));
 
     [Fact]
-    public async Task Backup_pulls_the_manifest_packages_and_keeps_what_is_there()
+    public async Task Backup_PullsTheManifestPackagesAndKeepsWhatIsThere()
     {
         await ConnectAsync();
         await Adb.ShellAsync("rm -rf /system/app/CarSettings");
@@ -29,14 +29,14 @@ public sealed class DeviceJobsTests : UnitEnv
     }
 
     [Fact]
-    public async Task Restore_reinstalls_the_backup_last_ones_last_and_refuses_without_PackageManager()
+    public async Task Restore_ReinstallsLastOnesLast_AndRefusesWithoutPackageManager()
     {
         await ConnectAsync();
         var backup = new BackupService(Adb);
         await backup.SupplementAsync(Serial, new Sink<string>());
         // A module replaced the launcher with a newer build and the launcher has data.
-        File.WriteAllText(Dev("/data/app/com.headunit.launcher/base.apk"), "package=com.headunit.launcher\nversionCode=300\n");
-        File.WriteAllText(Directory.CreateDirectory(Dev("/data/data/com.headunit.launcher")).FullName + "/prefs.xml", "x");
+        await Adb.RunAsync(["install", Apk("new.apk", "package=com.headunit.launcher\nversionCode=300")]);
+        Directory.CreateDirectory(Dev("/data/data/com.headunit.launcher"));
         var log = new Sink<GcpcmdLog>();
 
         var result = await backup.RestoreEntriesAsync(Serial, ["keyserver", "launcher", "settings"], log, null);
@@ -54,7 +54,7 @@ public sealed class DeviceJobsTests : UnitEnv
     }
 
     [Fact]
-    public async Task Apk_install_puts_the_files_on_the_unit_and_stops_on_a_rejected_one()
+    public async Task ApkInstall_PutsTheFilesOnTheUnit_AndStopsOnARejectedOne()
     {
         await ConnectAsync();
         var one = Apk("one.apk", "package=com.example.one");
@@ -71,7 +71,7 @@ public sealed class DeviceJobsTests : UnitEnv
     }
 
     [Fact]
-    public async Task Module_script_runs_every_step_on_the_unit_and_stops_at_a_failing_one()
+    public async Task ModuleScript_RunsEveryStepOnTheUnit_AndStopsAtAFailingOne()
     {
         await ConnectAsync();
         var mod = Directory.CreateDirectory(Path.Combine(Root, "mod")).FullName;
@@ -121,7 +121,7 @@ public sealed class DeviceJobsTests : UnitEnv
     }
 
     [Fact]
-    public async Task Recovery_removes_the_pack_app_PackageManager_dies_on_and_leaves_others_alone()
+    public async Task Recovery_RemovesThePackAppPackageManagerDiesOn_AndLeavesOthersAlone()
     {
         await ConnectAsync();
         var recovery = new DeviceRecoveryService(Adb);
@@ -145,7 +145,7 @@ public sealed class DeviceJobsTests : UnitEnv
     }
 
     [Fact]
-    public async Task Ledger_records_what_a_script_installed_and_forgets_what_was_swept()
+    public async Task Ledger_RecordsWhatAScriptInstalled_AndForgetsWhatWasSwept()
     {
         await ConnectAsync();
         var ledger = new DevicePackageLedger(Adb);
