@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CommunityPack.Installer.Models;
 using CommunityPack.Installer.Services;
 using Xunit;
 
@@ -12,8 +13,9 @@ public sealed class DeviceConnectionTests : UnitEnv
         var usb = await ConnectAsync();
         var info = usb.DeviceInfo!;
         Assert.Equal(ConnectionStatus.Connected, usb.Status);
-        Assert.Equal(("DHU-L E245", "ECARX", "11", Serial, "LB37622Z3NX000817"),
+        Assert.Equal(("IHU634 E245", "ECARX", "11", Serial, "LB37622Z3NX000817"),
             (info.Model, info.Manufacturer, info.AndroidVersion, info.Serial, info.Vin));
+        Assert.Equal(VehiclePlatform.X50Plus, VehiclePlatformHelper.DetectFromDeviceModel(info.Model));
         // The device ID MainViewModel copies is the serial, also over IP (not the ip:port link).
         Assert.True(DeviceIdService.IsValid(info.Serial));
         var ip = new AdbConnectionService(new AdbService());
