@@ -1,7 +1,8 @@
 // STAND-IN for the Community Pack server, which cannot be had. It answers exactly the calls of
 // src/Services/ServerApiClient.cs, computed from the module store beside it (store/<id>/tile.xml,
 // detail.xml, .gcpcmd scripts, fake APKs; store/pack.json for the pack and installer versions).
-// The licence check is a stand-in too and always refuses, so PRO modules are never delivered.
+// The licence check is a stand-in too and always refuses, so PRO modules are never delivered; the page
+// at / (the purchase dialog's "Open website") only says so.
 // Free modules are zipped and encrypted per request with a fresh session key: the file is "GCPM",
 // version byte 1, the 16-byte AES-256-GCM tag, then the ciphertext; past ChunkSize it is also
 // offered in parts.
@@ -71,6 +72,11 @@ Dictionary<string, string> LocalVersions(string? modules)
 
 string? Published(string token) =>
     files.TryGetValue(token, out var f) && f.ExpiresAt > DateTime.UtcNow && File.Exists(f.Path) ? f.Path : null;
+
+// "Open website" in the purchase dialog opens serverUrl: the stand-in says what it is and sells nothing.
+app.MapGet("/", () => Results.Text(
+    "Community Pack server stand-in.\nЭто заглушка сервера пакета: лицензии PRO здесь не продаются.\n" +
+    "This is the pack-server stand-in: it sells no PRO licences.\n", "text/plain; charset=utf-8"));
 
 app.MapPost("/api/v1/license/check", (LicenseRequest? req) =>
 {
