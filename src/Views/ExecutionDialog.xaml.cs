@@ -12,8 +12,8 @@ namespace CommunityPack.Installer.Views;
 public partial class ExecutionDialog
 {
     /// <summary>
-    /// Cancelled and disposed in OnClosed. Read CancellationToken before the window closes, because
-    /// Token throws once the source is disposed.
+    /// Cancelled in OnClosed but not disposed: the run still going reads CancellationToken after the
+    /// window closes, and a disposed source would throw there instead of showing the cancel.
     /// </summary>
     private readonly CancellationTokenSource _cts = new();
     private readonly string _logPrefix;
@@ -170,7 +170,6 @@ public partial class ExecutionDialog
     {
         // The title-bar ✕ can close the window mid-run, so closing also cancels the work.
         _cts.Cancel();
-        _cts.Dispose();
         base.OnClosed(e);
     }
 }
