@@ -1,6 +1,8 @@
 // WPF-only: uses System.Windows; the Linux test project leaves this file out.
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace CommunityPack.Installer.Helpers;
 
@@ -16,6 +18,13 @@ public static class WindowChrome
     /// </summary>
     public static void EnableDrag(Window window, UIElement dragArea)
     {
+        // A border with no background is not hit-tested, so presses on its empty part would pass
+        // through it.
+        if (dragArea is Border { Background: null } border)
+        {
+            border.Background = Brushes.Transparent;
+        }
+
         dragArea.MouseLeftButtonDown += (_, e) =>
         {
             // DragMove throws when the button is no longer down (a click already released
