@@ -46,7 +46,7 @@ public sealed class BackupService
             return BackupStatusKind.Complete;
 
         var root = AppPaths.DeviceBackupDirectory(deviceId);
-        var present = required.Count(e => File.Exists(Path.Combine(root, e.LocalPath)));
+        var present = required.Count(e => IsPresent(Path.Combine(root, e.LocalPath)));
         return present switch
         {
             0 => BackupStatusKind.None,
@@ -63,7 +63,7 @@ public sealed class BackupService
         var all = LoadManifest();
         var required = all.Where(e => e.Required).ToList();
         var root = AppPaths.DeviceBackupDirectory(deviceId);
-        var present = required.Count(e => File.Exists(Path.Combine(root, e.LocalPath)));
+        var present = required.Count(e => IsPresent(Path.Combine(root, e.LocalPath)));
         return (present, required.Count, all.Count);
     }
 
@@ -74,7 +74,7 @@ public sealed class BackupService
             .Select(e => new BackupFileStatus
             {
                 Entry = e,
-                Present = File.Exists(Path.Combine(root, e.LocalPath)),
+                Present = IsPresent(Path.Combine(root, e.LocalPath)),
             })
             .ToList();
     }
@@ -95,7 +95,7 @@ public sealed class BackupService
         {
             if (!manifest.TryGetValue(id, out var entry))
                 return false;
-            if (!File.Exists(Path.Combine(root, entry.LocalPath)))
+            if (!IsPresent(Path.Combine(root, entry.LocalPath)))
                 return false;
         }
 
@@ -124,8 +124,9 @@ public sealed class BackupService
         {
             ct.ThrowIfCancellationRequested();
             var local = Path.Combine(root, entry.LocalPath);
-            // Existing files are never re-downloaded, so a stale backup stays until it is deleted.
-            if (File.Exists(local))
+            // Existing files and folders are never re-downloaded, so a stale backup stays until it is
+            // deleted.
+            if (IsPresent(local))
             {
                 log.Report($"Пропуск (уже есть): {entry.Label}");
                 continue;
@@ -141,12 +142,19 @@ public sealed class BackupService
 
                 log.Report($"Сохранено: {entry.LocalPath}");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 log.Report($"Ошибка [{entry.Label}]: {UserFacingError.Format(ex)}");
             }
         }
     }
+
+    /// <summary>
+    /// A backup entry is a pulled file, or a folder pulled from the unit; an empty folder is what
+    /// a failed folder pull leaves behind.
+    /// </summary>
+    private static bool IsPresent(string path) =>
+        File.Exists(path) || (Directory.Exists(path) && Directory.EnumerateFileSystemEntries(path).Any());
 
     /// <summary>
     /// На ГУ при сбое загрузки system_server PackageManager исчезает: <c>service check package</c> 
@@ -223,16 +231,21 @@ public sealed class BackupService
 
     private async Task PullRemoteAsync(string remote, string localFull, CancellationToken ct)
     {
+        int code;
+        string output;
         if (Directory.Exists(remote) || remote.EndsWith('/'))
         {
             Directory.CreateDirectory(localFull);
-            await _adb.RunAsync(["pull", remote, localFull], ct);
+            (code, output) = await _adb.RunAsync(["pull", remote, localFull], ct);
         }
         else
         {
             Directory.CreateDirectory(Path.GetDirectoryName(localFull)!);
-            await _adb.RunAsync(["pull", remote, localFull], ct);
+            (code, output) = await _adb.RunAsync(["pull", remote, localFull], ct);
         }
+
+        if (code != 0)
+            throw new InvalidOperationException($"pull не удался: {output.Trim()}");
     }
 
     // Порядок восстановления: рабочие APK сначала, лаунчер последним —

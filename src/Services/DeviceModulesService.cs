@@ -25,12 +25,13 @@ public sealed class DeviceModulesService
 		try
 		{
 			// A missing file yields an empty map, meaning no modules; null is kept for a manifest
-			// that exists but could not be read.
+			// that exists but could not be read. Root comes first: the shell user cannot see into
+			// the folder, and would find every manifest missing.
+			await _adb.EnsureRootAsync(ct);
 			var (_, hasFile) = await _adb.ShellAsync("test -f /data/misc/coolray/.gcp-modules.json && echo present", ct);
 			if (!hasFile.Contains("present", StringComparison.Ordinal))
 				return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-			await _adb.EnsureRootAsync(ct);
 			var tempFile = Path.Combine(Path.GetTempPath(), $".gcp-modules-read-{Guid.NewGuid():N}.json");
 			try
 			{

@@ -55,7 +55,11 @@ public sealed class DevicePackageLedger
 		}
 	}
 
-	public Dictionary<string, List<string>> Load()
+	/// <summary>
+	/// An unreadable ledger loads as empty, or throws with throwOnError, which Record and
+	/// ForgetPackages use so that they never save over the other modules' packages.
+	/// </summary>
+	public Dictionary<string, List<string>> Load(bool throwOnError = false)
 	{
 		try
 		{
@@ -65,13 +69,16 @@ public sealed class DevicePackageLedger
 
 			var json = File.ReadAllText(path);
 			var data = JsonSerializer.Deserialize<Dictionary<string, List<string>>>(json);
-			// Rewrapped for case-insensitive keys; keys differing only by case make the copy
-			// throw, and the ledger then loads as empty.
+			// Rewrapped for case-insensitive keys; the lists of keys differing only by case are
+			// joined.
 			return data is null
 				? new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase)
-				: new Dictionary<string, List<string>>(data, StringComparer.OrdinalIgnoreCase);
+				: data.GroupBy(e => e.Key, StringComparer.OrdinalIgnoreCase).ToDictionary(
+					g => g.Key,
+					g => g.SelectMany(e => e.Value).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
+					StringComparer.OrdinalIgnoreCase);
 		}
-		catch
+		catch when (!throwOnError)
 		{
 			return new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 		}
@@ -83,7 +90,8 @@ public sealed class DevicePackageLedger
 		if (list.Count == 0)
 			return;
 
-		var data = Load();
+		Dictionary<string, List<string>> data;
+		try { data = Load(throwOnError: true); } catch { return; }
 		data.TryGetValue(moduleId, out var existing);
 		// Existing order is kept and new names are appended: [a] plus [A, b] gives [a, b].
 		var merged = (existing ?? new List<string>()).Concat(list).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -115,7 +123,8 @@ public sealed class DevicePackageLedger
 		if (drop.Count == 0)
 			return;
 
-		var data = Load();
+		Dictionary<string, List<string>> data;
+		try { data = Load(throwOnError: true); } catch { return; }
 		var changed = false;
 		foreach (var moduleId in data.Keys.ToList())
 		{
@@ -149,7 +158,8 @@ public sealed class DevicePackageLedger
 	}
 
 	/// <summary>
-	/// Write failures are swallowed, so Record and ForgetPackages may not persist.
+	/// Write failures are swallowed, so Record and ForgetPackages may not persist; nor do they
+	/// when the ledger cannot be read.
 	/// </summary>
 	private static void Save(Dictionary<string, List<string>> data)
 	{

@@ -29,6 +29,35 @@ public sealed class DeviceJobsTests : UnitEnv
     }
 
     [Fact]
+    public async Task Backup_OfAFolder_CountsOncePulled_AndAFailedPullIsNotSaved()
+    {
+        await ConnectAsync();
+        await Adb.ShellAsync("mkdir -p /sdcard/Maps && echo tile > /sdcard/Maps/a.bin");
+        var shipped = File.ReadAllText(AppPaths.BackupManifestPath);
+        File.WriteAllText(AppPaths.BackupManifestPath, """
+            <backup>
+              <entry id="maps" label="Карты" required="true"><source type="folder">/sdcard/Maps/</source><localPath>maps</localPath></entry>
+              <entry id="gone" label="Нет" required="false"><source type="file">/sdcard/gone.bin</source><localPath>gone.bin</localPath></entry>
+            </backup>
+            """);
+        try
+        {
+            var backup = new BackupService(Adb);
+            var log = new Sink<string>();
+            await backup.SupplementAsync(Serial, log);
+            await backup.SupplementAsync(Serial, log);
+
+            Assert.Equal(BackupStatusKind.Complete, backup.GetStatus(Serial));
+            Assert.Contains("Пропуск (уже есть): Карты", log.Items);
+            Assert.DoesNotContain("Сохранено: gone.bin", log.Items);
+        }
+        finally
+        {
+            File.WriteAllText(AppPaths.BackupManifestPath, shipped);
+        }
+    }
+
+    [Fact]
     public async Task Restore_ReinstallsLastOnesLast_AndRefusesWithoutPackageManager()
     {
         await ConnectAsync();
@@ -161,6 +190,11 @@ public sealed class DeviceJobsTests : UnitEnv
         Assert.DoesNotContain("com.example.mod", (await ledger.TrySnapshotAsync())!);
         ledger.ForgetPackages(["com.example.mod"]);
         Assert.Empty(ledger.Load());
+
+        // A hand-edited ledger naming one module in two cases keeps both lists on the next record.
+        File.WriteAllText(AppPaths.PackPackagesLedgerPath, """{"skin":["com.a"],"SKIN":["com.b"]}""");
+        ledger.Record("radio", ["com.c"]);
+        Assert.Equal(["com.a", "com.b", "com.c"], ledger.AllPackages().Keys.Order());
 
         await StubState("poison", "/system/app/RuStore");
         Assert.Null(await ledger.TrySnapshotAsync());
