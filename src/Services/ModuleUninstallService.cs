@@ -74,10 +74,13 @@ public sealed class ModuleUninstallService
             await _executor.ExecuteFileAsync(script, ctx, log, progress, ct);
 
             // These steps run only after the script succeeds. If the script throws, the version
-            // stays recorded and the device manifest is not rewritten.
-            await TryRestoreBackupAsync(tile, deviceId, log, progress, ct, deferReboot);
+            // stays recorded and the device manifest is not rewritten. A simulated run touches no
+            // unit, and only takes back the version its simulated install recorded.
+            if (!simulate)
+                await TryRestoreBackupAsync(tile, deviceId, log, progress, ct, deferReboot);
             _versions.RemoveInstalledVersion(tile.Id);
-            await _deviceModules.TryWriteManifestAsync(deviceId, serverUrl, ct);
+            if (!simulate)
+                await _deviceModules.TryWriteManifestAsync(deviceId, serverUrl, ct);
 
             // With deferReboot the caller is expected to reboot once for the whole batch. Here we
             // only log that a reboot is needed.

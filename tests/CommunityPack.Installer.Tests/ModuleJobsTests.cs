@@ -216,6 +216,12 @@ public sealed class ModuleJobsTests : UnitEnv
         var tile = new ModuleRepository().LoadTiles(null, _pack).Single(t => t.Id == "launcher-skin")
             with { ModuleDirectory = AppPaths.UninstallBundleDirectory("launcher-skin") };
         var uninstall = new ModuleUninstallService(Adb, _executor, backup, _versions, _deviceModules, new DeviceLicenseService(Adb));
+        // A simulated run leaves the unit as it is: no backup reinstalled, its manifest unchanged.
+        await uninstall.UninstallModuleAsync(tile, Serial, _pack.ServerUrl, _log, null, default, simulate: true);
+        Assert.Contains("package:org.gcp.iconpack", await PackagesAsync());
+        Assert.False(File.Exists(Dev("/data/app/com.headunit.launcher/base.apk")));
+        Assert.Contains("launcher-skin", (await _deviceModules.TryReadManifestAsync())!.Keys);
+
         await uninstall.UninstallModuleAsync(tile, Serial, _pack.ServerUrl, _log, null, default);
 
         Assert.DoesNotContain("org.gcp.iconpack", await PackagesAsync());
