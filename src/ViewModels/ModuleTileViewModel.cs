@@ -48,6 +48,9 @@ public partial class ModuleTileViewModel : ObservableObject
     public bool ShowPlainVersion => !ShowUpdateBadge;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasUpdate))]
+    [NotifyPropertyChangedFor(nameof(ShowUpdateBadge))]
+    [NotifyPropertyChangedFor(nameof(ShowPlainVersion))]
     private string? _installedVersion;
 
     [ObservableProperty]

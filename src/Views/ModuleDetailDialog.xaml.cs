@@ -314,7 +314,9 @@ public partial class ModuleDetailDialog : Window
                 {
                     Content = MakeOptionContent(opt.LocalizedName, opt.LocalizedDescription),
                     Tag = opt,
-                    IsChecked = opt.IsDefault || first,
+                    // Built before the panel groups them, so only one may start checked: the
+                    // default, else the first.
+                    IsChecked = opt.IsDefault || (first && !_detail.Options.Any(o => o.IsDefault)),
                     VerticalContentAlignment = VerticalAlignment.Top,
                     Margin = new Thickness(0, 6, 0, 10)
                 };
