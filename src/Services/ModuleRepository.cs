@@ -318,7 +318,9 @@ public sealed class ModuleRepository
                 NameEn = e.Element("nameEn")?.Value.Trim() ?? "",
                 Description = e.Element("description")?.Value.Trim() ?? "",
                 DescriptionEn = e.Element("descriptionEn")?.Value.Trim() ?? "",
-                ScriptPath = Path.Combine(moduleDirectory, e.Element("script")?.Value.Trim() ?? ""),
+                ScriptPath = e.Element("script")?.Value.Trim() is { Length: > 0 } script
+                    ? Path.Combine(moduleDirectory, script)
+                    : "",
                 IsDefault = (bool?)e.Attribute("default") == true,
                 RunLast = (bool?)e.Attribute("runLast") == true,
                 RequiresReboot = bool.TryParse(e.Element("requiresReboot")?.Value, out var oReboot) && oReboot,

@@ -94,8 +94,11 @@ public sealed class ModuleVersionService
         try
         {
             var json = File.ReadAllText(storePath);
-            _cache = JsonSerializer.Deserialize<Dictionary<string, string>>(json)
-                ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            // Rewrapped for case-insensitive keys, as the store is everywhere else.
+            _cache = new Dictionary<string, string>(
+                (JsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? new Dictionary<string, string>())
+                    .DistinctBy(e => e.Key, StringComparer.OrdinalIgnoreCase),
+                StringComparer.OrdinalIgnoreCase);
         }
         catch
         {

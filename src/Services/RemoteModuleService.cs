@@ -807,8 +807,11 @@ public sealed class RemoteModuleService
         try
         {
             var json = File.ReadAllText(AppPaths.RemoteModulesManifestPath);
-            return JsonSerializer.Deserialize<Dictionary<string, RemoteModuleEntry>>(json, JsonOptions)
-                   ?? new Dictionary<string, RemoteModuleEntry>(StringComparer.OrdinalIgnoreCase);
+            // Rewrapped for case-insensitive keys, as the other paths use.
+            return new Dictionary<string, RemoteModuleEntry>(
+                (JsonSerializer.Deserialize<Dictionary<string, RemoteModuleEntry>>(json, JsonOptions)
+                 ?? new Dictionary<string, RemoteModuleEntry>()).DistinctBy(e => e.Key, StringComparer.OrdinalIgnoreCase),
+                StringComparer.OrdinalIgnoreCase);
         }
         catch
         {

@@ -229,18 +229,27 @@ public sealed class ServerApiClient : IDisposable
         CancellationToken ct = default)
     {
         var tempPath = CreateTempDownloadPath();
-        // The stream is disposed when the method finishes, before the caller receives the path, so
-        // the file can be opened again.
-        await using var destination = OpenTempDownloadStream(tempPath);
-
-        if (chunks is { Count: > 0 })
+        try
         {
-            await DownloadChunkedToStreamAsync(chunks, destination, progress, ct);
+            // The stream is disposed when the try block ends, before the caller receives the path
+            // or a failed download's file is deleted, so the file can be opened again.
+            await using var destination = OpenTempDownloadStream(tempPath);
+
+            if (chunks is { Count: > 0 })
+            {
+                await DownloadChunkedToStreamAsync(chunks, destination, progress, ct);
+                return tempPath;
+            }
+
+            await DownloadSingleToStreamAsync(downloadUrl, destination, progress, ct);
             return tempPath;
         }
-
-        await DownloadSingleToStreamAsync(downloadUrl, destination, progress, ct);
-        return tempPath;
+        catch
+        {
+            // The caller never gets the path of a failed or cancelled download, so it goes here.
+            TryDeleteTempFile(tempPath);
+            throw;
+        }
     }
 
     private async Task<byte[]> DownloadSingleFileAsync(
@@ -275,7 +284,9 @@ public sealed class ServerApiClient : IDisposable
             {
                 totalBytes = lengthHint;
             }
-            downloaded += read;
+            // The stream holds this download alone, and a retry rewinds it to 0, so its position
+            // is the count; adding each read would keep the bytes of a failed attempt.
+            downloaded = destination.Position;
             if (!DownloadProgressHelper.ShouldReport(ref lastReportedBytes, ref lastReportUtc, downloaded))
             {
                 return;
@@ -354,7 +365,9 @@ public sealed class ServerApiClient : IDisposable
             var rewindPosition = destination.Length;
             await StreamDownloadWithRetryAsync(uri, destination, rewindPosition, (read, _) =>
             {
-                downloaded += read;
+                // The parts are joined from the start of the stream, and a retry truncates it back
+                // to where this part began, so its position is the count of good bytes.
+                downloaded = destination.Position;
                 ReportProgress(downloaded, i);
             }, ct);
         }
@@ -478,6 +491,12 @@ public sealed class ServerApiClient : IDisposable
         // If the caller cancelled, any exception propagates at once. A TaskCanceledException while
         // ct is not cancelled is retried.
         if (ct.IsCancellationRequested)
+        {
+            return false;
+        }
+
+        // A client error other than a timeout or throttling (404, 403) answers the same again.
+        if (ex is HttpRequestException { StatusCode: { } status } && (int)status < 500 && (int)status is not (408 or 429))
         {
             return false;
         }

@@ -1034,7 +1034,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             else
             {
                 execDlg.ReportError(LocText.T("Trip.DonePartial", summary));
-                LogWarn(LocText.T("Trip.DoneOk", summary));
+                LogWarn(LocText.T("Trip.DonePartial", summary));
             }
         }
         catch (OperationCanceledException)
@@ -1350,7 +1350,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 if (execDlg.CancellationToken.IsCancellationRequested)
                 {
-                    break;
+                    // Ends the batch as cancelled, as a cancel during a module does.
+                    throw new OperationCanceledException(execDlg.CancellationToken);
                 }
 
                 execDlg.LogProgress.Report(new GcpcmdLog
@@ -1432,7 +1433,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         try
         {
-            // A preview failure is only warned about. The download below still runs.
+            // A preview failure other than a cancel is only warned about. The download below still
+            // runs.
             await _remoteModules.EnsurePreviewAsync(
                 PackInfo,
                 tile.Model,
@@ -1441,7 +1443,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 new Progress<string>(m => log.Report(new GcpcmdLog { Level = LogLevel.Info, Message = m })),
                 ct);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             log.Report(new GcpcmdLog { Level = LogLevel.Warn, Message = LocText.T("Log.Preview", UserFacingError.Format(ex)) });
         }
