@@ -17,23 +17,23 @@ public static class ModuleVersionComparer
     /// </summary>
     public static bool IsNewer(string? candidate, string? baseline)
     {
-        var newer = Parse(candidate);
-        if (newer is null)
+        var candidateParts = Parse(candidate);
+        if (candidateParts is null)
         {
             return false;
         }
 
-        var older = Parse(baseline);
-        if (older is null)
+        var baselineParts = Parse(baseline);
+        if (baselineParts is null)
         {
             return true;
         }
 
-        var length = Math.Max(newer.Count, older.Count);
+        var length = Math.Max(candidateParts.Count, baselineParts.Count);
         for (var i = 0; i < length; i++)
         {
-            var a = i < newer.Count ? newer[i] : 0;
-            var b = i < older.Count ? older[i] : 0;
+            var a = i < candidateParts.Count ? candidateParts[i] : 0;
+            var b = i < baselineParts.Count ? baselineParts[i] : 0;
             if (a != b)
             {
                 return a > b;

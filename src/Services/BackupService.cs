@@ -393,17 +393,17 @@ public sealed class BackupService
         }
 
         // A pm clear failure is only logged as a warning, so the entry still counts as restored.
-        await TryClearPackageCacheAsync(entry.Source, entry.Label, log, ct);
+        await TryClearPackageDataAsync(entry.Source, entry.Label, log, ct);
     }
 
     /// <summary>
-    /// Сброс кэша системной программы после восстановления APK.
+    /// Сброс данных системной программы после восстановления APK.
     /// На ГУ при сбое стандартного программного обеспечения может подаваться
     /// рабочий код из внутренней папки устройства с устаревшим состоянием —
     /// <c>pm clear</c> сбрасывает данные пакета к исходному состоянию перед
     /// работой восстановленного APK. На AOSP не приносит вреда.
     /// </summary>
-    private async Task TryClearPackageCacheAsync(
+    private async Task TryClearPackageDataAsync(
         string packageName,
         string label,
         IProgress<GcpcmdLog>? log,

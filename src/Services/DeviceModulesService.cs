@@ -28,8 +28,8 @@ public sealed class DeviceModulesService
 			// that exists but could not be read. Root comes first: the shell user cannot see into
 			// the folder, and would find every manifest missing.
 			await _adb.EnsureRootAsync(ct);
-			var (_, hasFile) = await _adb.ShellAsync("test -f /data/misc/coolray/.gcp-modules.json && echo present", ct);
-			if (!hasFile.Contains("present", StringComparison.Ordinal))
+			var (_, testOutput) = await _adb.ShellAsync("test -f /data/misc/coolray/.gcp-modules.json && echo present", ct);
+			if (!testOutput.Contains("present", StringComparison.Ordinal))
 				return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
 			var tempFile = Path.Combine(Path.GetTempPath(), $".gcp-modules-read-{Guid.NewGuid():N}.json");

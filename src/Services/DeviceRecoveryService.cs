@@ -52,10 +52,10 @@ public sealed class DeviceRecoveryService
         // Any failure other than cancellation reads as unhealthy.
         try
         {
-            var serial = await _adb.RunWithoutTransportAsync("devices", ct);
+            var (_, devicesOutput) = await _adb.RunWithoutTransportAsync("devices", ct);
             // Skip(1) drops the adb header line. A unit counts only if some line's last column is
             // "device", so "offline" or "unauthorized" read as unhealthy.
-            var lines = serial.Item2.Split('\n').Skip(1);
+            var lines = devicesOutput.Split('\n').Skip(1);
             if (!lines.Any(l =>
             {
                 var cols = l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
@@ -80,8 +80,8 @@ public sealed class DeviceRecoveryService
                 return true;
             // Fallback for units where "service check" isn't available: PM still answering
             // a trivial query means binder-to-package-manager roundtrip works.
-            var (rc2, out2) = await _adb.ShellAsync("pm path android", ct);
-            return rc2 == 0 && out2.Contains("package:", StringComparison.OrdinalIgnoreCase);
+            var (pmPathCode, pmPathOutput) = await _adb.ShellAsync("pm path android", ct);
+            return pmPathCode == 0 && pmPathOutput.Contains("package:", StringComparison.OrdinalIgnoreCase);
         }
         catch (OperationCanceledException) { throw; }
         catch { return false; }
@@ -249,15 +249,15 @@ public sealed class DeviceRecoveryService
     /// <summary>"/system/app/X/lib" and "/system/app/X" both mean the app directory.</summary>
     private static string? NormalizeAppDirectory(string root)
     {
-        var d = root.Replace('\\', '/').TrimEnd('/');
+        var dir = root.Replace('\\', '/').TrimEnd('/');
         // Example: "/system/app/X/lib/" becomes "/system/app/X".
-        if (d.EndsWith("/lib", StringComparison.Ordinal)) d = d[..^4];
+        if (dir.EndsWith("/lib", StringComparison.Ordinal)) dir = dir[..^4];
         // Only the system and product partitions are ever considered.
-        if (!(d.StartsWith("/system/", StringComparison.Ordinal) ||
-              d.StartsWith("/product/", StringComparison.Ordinal))) return null;
+        if (!(dir.StartsWith("/system/", StringComparison.Ordinal) ||
+              dir.StartsWith("/product/", StringComparison.Ordinal))) return null;
         // A substring check, so "/system/product/app/X" also passes.
-        if (!d.Contains("/priv-app/", StringComparison.Ordinal) && !d.Contains("/app/", StringComparison.Ordinal)) return null;
-        return d;
+        if (!dir.Contains("/priv-app/", StringComparison.Ordinal) && !dir.Contains("/app/", StringComparison.Ordinal)) return null;
+        return dir;
     }
 
     private async Task<string> CollectLogcatAsync(CancellationToken ct)

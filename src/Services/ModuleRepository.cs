@@ -76,14 +76,14 @@ public sealed class ModuleRepository
 
     private static void ApplyLocalTileMetadata(Dictionary<string, ModuleTileModel> byId, bool replaceMissing)
     {
-        foreach (var catalog in AppPaths.GetLocalModuleMetadataPaths())
+        foreach (var metadataRoot in AppPaths.GetLocalModuleMetadataPaths())
         {
-            if (catalog is null || !Directory.Exists(catalog))
+            if (metadataRoot is null || !Directory.Exists(metadataRoot))
             {
                 continue;
             }
 
-            foreach (var moduleDir in Directory.GetDirectories(catalog))
+            foreach (var moduleDir in Directory.GetDirectories(metadataRoot))
             {
                 var tilePath = Path.Combine(moduleDir, "tile.xml");
                 if (!File.Exists(tilePath))
@@ -487,10 +487,10 @@ public sealed class ModuleRepository
             }
         }
 
-        var remoteDir = Path.Combine(AppPaths.ModulesDirectory, tile.Id);
-        if (!remoteDir.Equals(tile.ModuleDirectory, StringComparison.OrdinalIgnoreCase))
+        var installedDir = Path.Combine(AppPaths.ModulesDirectory, tile.Id);
+        if (!installedDir.Equals(tile.ModuleDirectory, StringComparison.OrdinalIgnoreCase))
         {
-            yield return remoteDir;
+            yield return installedDir;
         }
 
         var bundleDir = AppPaths.UninstallBundleDirectory(tile.Id);
@@ -542,7 +542,7 @@ public sealed class ModuleRepository
             var scriptsSrc = Path.Combine(source, "scripts");
             var scriptsDst = Path.Combine(bundleDir, "scripts");
             // Copies the whole scripts tree, subfolders included, overwriting existing files.
-            CopyDirectoryShallow(scriptsSrc, scriptsDst);
+            CopyDirectoryRecursive(scriptsSrc, scriptsDst);
 
             // Adds files the uninstall script names in its "local" fields, which may lie outside
             // scripts/.
@@ -581,7 +581,7 @@ public sealed class ModuleRepository
         return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static void CopyDirectoryShallow(string sourceDir, string targetDir)
+    private static void CopyDirectoryRecursive(string sourceDir, string targetDir)
     {
         if (!Directory.Exists(sourceDir))
         {
@@ -596,7 +596,7 @@ public sealed class ModuleRepository
 
         foreach (var subDir in Directory.GetDirectories(sourceDir))
         {
-            CopyDirectoryShallow(subDir, Path.Combine(targetDir, Path.GetFileName(subDir)));
+            CopyDirectoryRecursive(subDir, Path.Combine(targetDir, Path.GetFileName(subDir)));
         }
     }
 

@@ -135,7 +135,7 @@ public sealed class ModuleVersionService
         if (!Directory.Exists(root))
             return;
 
-        Dictionary<string, string>? bestEmpty = null;
+        Dictionary<string, string>? bestVersions = null;
         var bestScore = -1;
 
         foreach (var path in Directory.EnumerateFiles(root, "versions.json", SearchOption.AllDirectories))
@@ -153,7 +153,7 @@ public sealed class ModuleVersionService
                 if (score > bestScore)
                 {
                     bestScore = score;
-                    bestEmpty = new Dictionary<string, string>(dict, StringComparer.OrdinalIgnoreCase);
+                    bestVersions = new Dictionary<string, string>(dict, StringComparer.OrdinalIgnoreCase);
                 }
             }
             catch
@@ -161,11 +161,11 @@ public sealed class ModuleVersionService
             }
         }
 
-        if (bestEmpty == null)
+        if (bestVersions == null)
             return;
 
         // Writing the winner to the new store means the next load reads it from there and skips
         // migration.
-        SaveUnlocked(bestEmpty);
+        SaveUnlocked(bestVersions);
     }
 }

@@ -858,8 +858,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         Message = LocText.T("Trip.ModuleHeader", tile.LocalizedTitle, tile.Id)
                     });
 
-                    var (resolved, next) = await ResolveModuleDirectoryForUninstallAsync(tile, execDlg.LogProgress, execDlg.CancellationToken);
-                    lease = next;
+                    var (resolved, newLease) = await ResolveModuleDirectoryForUninstallAsync(tile, execDlg.LogProgress, execDlg.CancellationToken);
+                    lease = newLease;
 
                     await _moduleUninstall.UninstallModuleAsync(
                         resolved,
@@ -1140,7 +1140,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Server bundles are pulled only on demand, so an installed module's directory is often empty.
-    /// Uninstall needs the extracted scripts — download the bundle when uninstall.bat is missing.
+    /// Uninstall needs the extracted scripts — download the bundle when the uninstall script is missing.
     /// </summary>
     private async Task<(ModuleTileModel Module, MaterializedModuleLease? Lease)> ResolveModuleForUninstallAsync(
         ModuleTileViewModel tileVm,
@@ -2832,14 +2832,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var (ok, total, _) = _backup.GetCounts(deviceId);
+        var (present, required, _) = _backup.GetCounts(deviceId);
         var status = _backup.GetStatus(deviceId);
         IsBackupComplete = status == BackupStatusKind.Complete;
 
         var (text, brush) = status switch
         {
-            BackupStatusKind.Partial => (LocText.T("Status.BackupPartial", ok, total), Brushes.DarkOrange),
-            BackupStatusKind.Complete => (LocText.T("Status.BackupComplete", ok, total), new SolidColorBrush(Color.FromRgb(0x3F, 0xE0, 0xCB))),
+            BackupStatusKind.Partial => (LocText.T("Status.BackupPartial", present, required), Brushes.DarkOrange),
+            BackupStatusKind.Complete => (LocText.T("Status.BackupComplete", present, required), new SolidColorBrush(Color.FromRgb(0x3F, 0xE0, 0xCB))),
             _ => (LocText.T("Status.BackupNone"), Brushes.Goldenrod)
         };
 

@@ -96,10 +96,10 @@ public partial class ExecutionDialog
     private void PersistLog(LogLevel level, string message)
     {
         var prefixed = $"{_logPrefix} {message}";
-        var append = ActivityLogService.Current;
-        if (append != null)
+        var activityLog = ActivityLogService.Current;
+        if (activityLog != null)
         {
-            append.Add(level, prefixed);
+            activityLog.Add(level, prefixed);
         }
         else
         {
