@@ -33,12 +33,7 @@ public sealed class DevicePackageLedger
 			// "com.example.app".
 			var snapshot = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
 				.Where(l => l.StartsWith("package:", StringComparison.OrdinalIgnoreCase))
-				.Select(l =>
-				{
-					var p = l[..];
-					var prefixLen = "package:".Length;
-					return p[prefixLen..].Trim();
-				})
+				.Select(l => l["package:".Length..].Trim())
 				.Where(p => p.Length > 0)
 				.ToHashSet(StringComparer.OrdinalIgnoreCase);
 

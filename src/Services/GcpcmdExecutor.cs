@@ -253,8 +253,7 @@ public sealed class GcpcmdExecutor
         if (root.TryGetProperty("requiresRoot", out var requiresRoot) && requiresRoot.GetBoolean())
             await EnsureRootAsync(log, ct);
 
-        var argsEl = root.GetProperty("args");
-        var args = argsEl.EnumerateArray().Select(e => e.GetString() ?? "").ToList();
+        var args = root.GetProperty("args").EnumerateArray().Select(e => e.GetString() ?? "").ToList();
         log?.Report(new GcpcmdLog { Level = LogLevel.Info, Message = $"adb {string.Join(' ', args)}" });
 
         var transportSensitive = IsTransportSensitiveAdb(args);

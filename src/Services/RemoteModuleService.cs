@@ -85,7 +85,7 @@ public sealed class RemoteModuleService
             IsPreviewReady(cacheDir, detailPath, expectedVersion ?? tile.Version))
             return;
 
-        // normal: только локальная разработка без сервера
+        // только локальная разработка без сервера
         if (pack.DevSkipServerChecks)
         {
             foreach (var devModules in AppPaths.GetLocalDevModulePaths())
@@ -685,7 +685,7 @@ public sealed class RemoteModuleService
     private static RemoteModuleTileSnapshot ParseTileSnapshot(XDocument doc, string moduleId)
     {
         var root = doc.Root ?? throw new InvalidDataException("Пустой tile.xml");
-        var snapshot = new RemoteModuleTileSnapshot
+        return new RemoteModuleTileSnapshot
         {
             Id = root.Element("id")?.Value.Trim() ?? moduleId,
             Title = root.Element("title")?.Value.Trim() ?? "",
@@ -710,7 +710,6 @@ public sealed class RemoteModuleService
             FitsX50Plus = bool.TryParse(root.Element("fitsX50Plus")?.Value, out var fx) ? fx : true,
             UninstallScriptPath = NullIfWhiteSpace(root.Element("uninstallScript")?.Value)
         };
-        return snapshot;
     }
 
     private static ModuleTileModel SnapshotToTile(RemoteModuleTileSnapshot snapshot, string moduleDir) =>

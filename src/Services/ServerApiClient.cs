@@ -113,7 +113,7 @@ public sealed class ServerApiClient : IDisposable
                 .Select(kv => new { moduleId = kv.Key, version = kv.Value })))
             : "";
 
-        var url = $"api/v1/pack/check" +
+        var url = "api/v1/pack/check" +
                   $"?packVersion={Uri.EscapeDataString(packVersion)}" +
                   $"&installerVersion={Uri.EscapeDataString(_installerVersion)}" +
                   $"&installerArch={Uri.EscapeDataString(_installerArchitecture)}";
@@ -596,10 +596,10 @@ public sealed class ServerApiClient : IDisposable
             using var doc = JsonDocument.Parse(json);
             if (doc.RootElement.TryGetProperty("error", out var errorEl))
             {
-                var s = errorEl.GetString();
-                if (!string.IsNullOrWhiteSpace(s))
+                var errorText = errorEl.GetString();
+                if (!string.IsNullOrWhiteSpace(errorText))
                 {
-                    return s;
+                    return errorText;
                 }
             }
         }
